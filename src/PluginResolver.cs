@@ -149,16 +149,10 @@ namespace EvteTo.Hub.ClientPlatform.UnityPluginResolver
 
 		private CollectionEntry GetOrAddServiceCollectionEntry(string collectionName)
 		{
-			// Reading and then adding is not atomic: two callers can each build a container, and
-			// the one whose add fails keeps and uses a container that is not stored.
-			if (!containers.TryGetValue(collectionName, out var container))
+			var container = containers.GetOrAdd(collectionName, _ => new CollectionEntry()
 			{
-				container = new CollectionEntry()
-				{
-					Collection = new UnityContainer()
-				};
-				containers.TryAdd(collectionName, container);
-			}
+				Collection = new UnityContainer()
+			});
 			return container;
 		}
 

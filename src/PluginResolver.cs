@@ -170,7 +170,7 @@ namespace EvteTo.Hub.ClientPlatform.UnityPluginResolver
 		private void AddServices<T>(CollectionEntry collectionEntry, bool refresh)
 		{
 			var types = GetTypesFromAssemblies<T>(collectionEntry.Plugins, refresh);
-			if (types != null || !types.Any())
+			if (types != null && types.Any())
 			{
 				// Types are registered under their type name for all their interfaces, with one
 				// instance per container.

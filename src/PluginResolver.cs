@@ -23,27 +23,27 @@ namespace EvteTo.Hub.ClientPlatform.UnityPluginResolver
 
 		public object GetOrAddServiceCollection(string collectionName)
 		{
-			var container = GetOrAddServiceCollectionEntry(collectionName);
-			return container?.Collection;
+			var collectionEntry = GetOrAddServiceCollectionEntry(collectionName);
+			return collectionEntry?.Collection;
 		}
 
 		public bool AddServiceCollection(string collectionName, object serviceCollection)
 		{
-			var container = new CollectionEntry()
+			var collectionEntry = new CollectionEntry()
 			{
 				Collection = (IUnityContainer) serviceCollection
 			};
-			return containers.TryAdd(collectionName, container);
+			return containers.TryAdd(collectionName, collectionEntry);
 		}
 
 		public void AddServicesToCollection<T>(string collectionName, bool refresh = false)
 		{
-			var container = GetOrAddServiceCollectionEntry(collectionName);
-			if (container.Plugins == null)
+			var collectionEntry = GetOrAddServiceCollectionEntry(collectionName);
+			if (collectionEntry.Plugins == null)
 			{
-				container.Plugins = new ConcurrentBag<(string, object)>();
+				collectionEntry.Plugins = new ConcurrentBag<(string, object)>();
 			}
-			AddServices<T>(container, refresh);
+			AddServices<T>(collectionEntry, refresh);
 		}
 
 		public IReadOnlyList<(string, T)> ResolvePlugins<T>(string collectionName)
@@ -55,13 +55,13 @@ namespace EvteTo.Hub.ClientPlatform.UnityPluginResolver
 			resolveTimer.Start();
 			// The first request for a collection also scans assemblies and registers matching
 			// types, because the plugin bag is created only once.
-			var container = GetAndUpdateCollectionEntry<T>(collectionName);
+			var collectionEntry = GetAndUpdateCollectionEntry<T>(collectionName);
 			var plugins = new List<(string, T)>();
 			try
 			{
 				// Every registration whose type can be assigned to T counts, so a class mapped
 				// under several interfaces can appear more than once here.
-				var pluginRegistrations = container.Collection.Registrations.Where(x => typeof(T).IsAssignableFrom(x.RegisteredType));
+				var pluginRegistrations = collectionEntry.Collection.Registrations.Where(x => typeof(T).IsAssignableFrom(x.RegisteredType));
 				foreach (var plugin in pluginRegistrations)
 				{
 					try
@@ -70,7 +70,7 @@ namespace EvteTo.Hub.ClientPlatform.UnityPluginResolver
 						{
 							Trace.TraceInformation($"Loading plugin: {plugin.Name}");
 						}
-						var service = container.Collection.Resolve<T>(plugin.Name);
+						var service = collectionEntry.Collection.Resolve<T>(plugin.Name);
 						if (service != null)
 						{
 							// The name checks keep one entry per registration name in the result
@@ -79,9 +79,9 @@ namespace EvteTo.Hub.ClientPlatform.UnityPluginResolver
 							{
 								plugins.Add((plugin.Name, service));
 							}
-							if (!container.Plugins.Any((x) => x.Item1 == plugin.Name))
+							if (!collectionEntry.Plugins.Any((x) => x.Item1 == plugin.Name))
 							{
-								container.Plugins.Add((plugin.Name, service));
+								collectionEntry.Plugins.Add((plugin.Name, service));
 							}
 						}
 					}
@@ -115,20 +115,20 @@ namespace EvteTo.Hub.ClientPlatform.UnityPluginResolver
 				$"{typeof(T).Name,LocationWidth} | {Utils.GetCurrentMethod()} | {typeof(T).Name} | {collectionName} | {type} | Resolving");
 			var resolveTimer = new Stopwatch();
 			resolveTimer.Start();
-			var container = GetAndUpdateCollectionEntry<T>(collectionName);
+			var collectionEntry = GetAndUpdateCollectionEntry<T>(collectionName);
 
 			try
 			{
 				// Only the first assignable registration is used; which one comes first follows
 				// the container's registration order.
-				var pluginRegistration = container.Collection.Registrations.FirstOrDefault(x => typeof(T).IsAssignableFrom(x.RegisteredType));
+				var pluginRegistration = collectionEntry.Collection.Registrations.FirstOrDefault(x => typeof(T).IsAssignableFrom(x.RegisteredType));
 				Trace.TraceInformation(
 					$"{typeof(T).Name,LocationWidth} | {Utils.GetCurrentMethod()} | {Utils.GetCurrentMethod()} | {typeof(T).Name} | {type} | Registered type in {resolveTimer.ElapsedMilliseconds}ms.");
 
-				var service = container.Collection.Resolve<T>(pluginRegistration.Name);
-				if (!container.Plugins.Any(x => x.Item1 == pluginRegistration.Name))
+				var service = collectionEntry.Collection.Resolve<T>(pluginRegistration.Name);
+				if (!collectionEntry.Plugins.Any(x => x.Item1 == pluginRegistration.Name))
 				{
-					container.Plugins.Add((pluginRegistration.Name, service));
+					collectionEntry.Plugins.Add((pluginRegistration.Name, service));
 				}
 				return (pluginRegistration.Name, service);
 			}
@@ -149,22 +149,22 @@ namespace EvteTo.Hub.ClientPlatform.UnityPluginResolver
 
 		private CollectionEntry GetOrAddServiceCollectionEntry(string collectionName)
 		{
-			var container = containers.GetOrAdd(collectionName, _ => new CollectionEntry()
+			var collectionEntry = containers.GetOrAdd(collectionName, _ => new CollectionEntry()
 			{
 				Collection = new UnityContainer()
 			});
-			return container;
+			return collectionEntry;
 		}
 
 		private CollectionEntry GetAndUpdateCollectionEntry<T>(string collectionName)
 		{
-			var container = GetOrAddServiceCollectionEntry(collectionName);
-			if (container.Plugins == null)
+			var collectionEntry = GetOrAddServiceCollectionEntry(collectionName);
+			if (collectionEntry.Plugins == null)
 			{
-				container.Plugins = new ConcurrentBag<(string, object)>();
-				AddServices<T>(container, false);
+				collectionEntry.Plugins = new ConcurrentBag<(string, object)>();
+				AddServices<T>(collectionEntry, false);
 			}
-			return container;
+			return collectionEntry;
 		}
 
 		private void AddServices<T>(CollectionEntry collectionEntry, bool refresh)

@@ -23,8 +23,7 @@ namespace EvteTo.Hub.ClientPlatform.UnityPluginResolver
 
 		public object GetOrAddServiceCollection(string collectionName)
 		{
-			var collectionEntry = GetOrAddServiceCollectionEntry(collectionName);
-			return collectionEntry?.Collection;
+			return GetOrAddServiceCollectionEntry(collectionName)?.Collection;
 		}
 
 		public bool AddServiceCollection(string collectionName, object serviceCollection)
@@ -149,11 +148,10 @@ namespace EvteTo.Hub.ClientPlatform.UnityPluginResolver
 
 		private CollectionEntry GetOrAddServiceCollectionEntry(string collectionName)
 		{
-			var collectionEntry = containers.GetOrAdd(collectionName, _ => new CollectionEntry()
+			return containers.GetOrAdd(collectionName, _ => new CollectionEntry()
 			{
 				Collection = new UnityContainer()
 			});
-			return collectionEntry;
 		}
 
 		private CollectionEntry GetAndUpdateCollectionEntry<T>(string collectionName)
